@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
+using System.Security;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -122,7 +123,8 @@ namespace FenraRa.Launcher
             {
                 // The scale is never below 1, so the window never starts smaller than the 1152x648
                 // design size. The only exception is when the screen itself is too small.
-                float scale = DeviceDpi / 96f;          // 1.0 = 100% DPI
+                float scale;
+                using (Graphics g = CreateGraphics()) { scale = g.DpiX / 96f; }   // 1.0 = 100% DPI
                 if (scale < 1f) { scale = 1f; }
                 var screen = Screen.FromControl(this).WorkingArea;
                 int w = (int)(1152 * scale), h = (int)(648 * scale);
