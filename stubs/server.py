@@ -26,9 +26,13 @@ def sha256(path):
     return h.hexdigest()
 
 
-def manifest():
+def release():
     with open(os.path.join(ROOT, 'release.json'), encoding='utf-8') as f:
-        m = json.load(f)
+        return json.load(f)
+
+
+def manifest():
+    m = release()
     base = os.path.join(ROOT, 'files')
     m['files'] = []
     for folder, _, names in os.walk(base):
@@ -46,7 +50,7 @@ def manifest():
 class Handler(http.server.BaseHTTPRequestHandler):
     def do_GET(self):
         path = self.path.split('?')[0].lstrip('/')
-        launcher = json.load(open(os.path.join(ROOT, 'release.json'))).get('launcher') or {}
+        launcher = release().get('launcher') or {}
         if path == 'manifest.json':
             return self.reply(manifest())
         if path == 'api.json' or path.startswith('files/') or path == launcher.get('file'):

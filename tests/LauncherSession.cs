@@ -33,8 +33,11 @@ namespace FenraRa.Launcher.Tests
 
         public LauncherSession()
         {
-            Copy(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("src", "bin")), GameDir);
-            Copy(Path.Combine(Repo, "stubs", "release"), Release);
+            // Only the launcher's own files: a run from the build folder leaves game files there.
+            string build = AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "bin"), Path.Combine("src", "bin"));
+            Copy(build, GameDir, "FenraRa.Launcher.exe*", SearchOption.TopDirectoryOnly);
+            Copy(build, GameDir, "*.dll", SearchOption.TopDirectoryOnly);
+            Copy(Path.Combine(Repo, "stubs", "release"), Release, "*", SearchOption.AllDirectories);
         }
 
         /// <summary>Starts the server stand-in on the release folder (bytesPerSecond 0: no limit).</summary>
@@ -132,9 +135,9 @@ namespace FenraRa.Launcher.Tests
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
-        private static void Copy(string from, string to)
+        private static void Copy(string from, string to, string pattern, SearchOption depth)
         {
-            foreach (string file in Directory.GetFiles(from, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(from, pattern, depth))
             {
                 string target = Path.Combine(to, file.Substring(from.Length).TrimStart('/'));
                 Directory.CreateDirectory(Path.GetDirectoryName(target));

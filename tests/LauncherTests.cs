@@ -91,6 +91,22 @@ namespace FenraRa.Launcher.Tests
         }
 
         [Fact]
+        public void Download_NeverMovesAFileWithAnotherHashIntoPlace()
+        {
+            using (var s = new LauncherSession())
+            {
+                File.WriteAllBytes(s.Release + "/files/grande.pak", new byte[300 * 1024]);
+                s.StartServer(bytesPerSecond: 300 * 1024);
+                s.StartReady("baixando");
+                // The file changes on the server after the manifest named its hash.
+                File.WriteAllText(s.Release + "/files/data/mapas.cfg", new string('x', 29));
+                Assert.Contains("data/mapas.cfg chegou diferente da versao oficial", s.Phase("erro"));
+                Assert.False(File.Exists(s.GameFile("data/mapas.cfg")));
+                Assert.False(File.Exists(s.GameFile("data/mapas.cfg.part")));
+            }
+        }
+
+        [Fact]
         public void Play_RefusesATamperedExe_ThenStartsTheGameAndCloses()
         {
             using (var s = new LauncherSession())

@@ -57,9 +57,12 @@ namespace FenraRa.Launcher.Core
                     progress?.Invoke(done, total);
                 }
             }
+            catch (Exception) when (ct.IsCancellationRequested)
+            {
+                throw new OperationCanceledException(ct);   // the abort surfaces as a read error
+            }
             catch (WebException ex)
             {
-                ct.ThrowIfCancellationRequested();
                 var resp = ex.Response as HttpWebResponse;
                 throw new IOException(resp != null
                     ? "O servidor respondeu " + (int)resp.StatusCode + " (" + resp.StatusDescription + ") para " + url
