@@ -41,7 +41,6 @@ namespace FenraRa.Launcher.Core
                 using (var input = resp.GetResponseStream())
                 {
                     long total = resp.ContentLength, done = 0;
-                    if (total > maxBytes) { throw new InvalidDataException("Resposta grande demais de " + url + " (" + total + " bytes)."); }
                     var buffer = new byte[81920];
                     var sinceReport = Stopwatch.StartNew();
                     int n;

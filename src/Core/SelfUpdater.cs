@@ -42,10 +42,8 @@ namespace FenraRa.Launcher.Core
         {
             if (!IsUpdateAvailable(m)) { return false; }
             string exe = LauncherConfig.ExePath, part = exe + ".new";
-            Http.Download(new Uri(new Uri(LauncherConfig.ManifestUrl), m.launcher.url).AbsoluteUri, part, progress, ct);
-            if (!string.Equals(Updater.Sha256File(part), m.launcher.sha256, StringComparison.OrdinalIgnoreCase))
+            if (!Updater.DownloadChecked(m.launcher.url, part, m.launcher.sha256, progress, ct))
             {
-                File.Delete(part);
                 throw new SecurityException("O Launcher baixado nao confere com a versao oficial (SHA-256). A atualizacao foi cancelada.");
             }
             if (File.Exists(OldExe)) { File.Delete(OldExe); }

@@ -78,7 +78,7 @@ namespace FenraRa.Launcher.Core
                 });
                 var local = new FileInfo(LocalPath(f));
                 if (!local.Exists || local.Length != f.size
-                    || (fullVerify && !string.Equals(Sha256File(local.FullName), f.sha256, StringComparison.OrdinalIgnoreCase)))
+                    || (fullVerify && !HashMatches(local.FullName, f.sha256)))
                 {
                     pending.Add(f);
                 }
@@ -111,10 +111,8 @@ namespace FenraRa.Launcher.Core
                 };
                 report(0, f.size);
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
-                Http.Download(new Uri(new Uri(LauncherConfig.ManifestUrl), "files/" + f.path).AbsoluteUri, part, report, ct);
-                if (!string.Equals(Sha256File(part), f.sha256, StringComparison.OrdinalIgnoreCase))
+                if (!DownloadChecked("files/" + f.path, part, f.sha256, report, ct))
                 {
-                    File.Delete(part);
                     throw new IOException("O arquivo " + f.path + " chegou diferente da versao oficial. Tente novamente.");
                 }
                 if (File.Exists(target)) { File.Delete(target); }
@@ -146,6 +144,23 @@ namespace FenraRa.Launcher.Core
             {
                 return BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "").ToLowerInvariant();
             }
+        }
+
+        /// <summary>
+        /// Downloads url (relative to the manifest's) into part; false, with part deleted, when
+        /// its SHA-256 is not sha256.
+        /// </summary>
+        internal static bool DownloadChecked(string url, string part, string sha256, Action<long, long> progress, CancellationToken ct)
+        {
+            Http.Download(new Uri(new Uri(LauncherConfig.ManifestUrl), url).AbsoluteUri, part, progress, ct);
+            if (HashMatches(part, sha256)) { return true; }
+            File.Delete(part);
+            return false;
+        }
+
+        private static bool HashMatches(string path, string sha256)
+        {
+            return string.Equals(Sha256File(path), sha256, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string LocalPath(ManifestFile f)
