@@ -1,4 +1,6 @@
 using System;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Windows.Forms;
 using FenraRa.Launcher.Core;
@@ -32,7 +34,7 @@ namespace FenraRa.Launcher
             SelfUpdater.OnStartup(args);
 
             // segunda instancia: avisa que o launcher ja esta aberto
-            string mutexName = "MineRex_" + LauncherConfig.GameDir.ToLowerInvariant().GetHashCode().ToString("x");
+            string mutexName = "MineRex_" + BitConverter.ToString(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(LauncherConfig.GameDir.ToLowerInvariant()))).Replace("-", "");
             // The name comes from the lowercased game folder, so launchers in different folders do
             // not block each other. The mutex is held until Application.Run returns.
             using (var mutex = new Mutex(true, mutexName, out bool createdNew))
