@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
 
 namespace FenraRa.Launcher.Core
 {
